@@ -1,5 +1,5 @@
 using System.ServiceProcess;
-using Rentetra.CentralProxy;
+using SeldaLix;
 
 namespace Rentetra.CentralProxyService
 {

@@ -102,7 +102,7 @@ namespace SeldaLix
 
 				Action action = () =>
 				{
-					BeginProcessDpConnection(CreateSslStream(new NetworkStream(dpSocket), dpSocket.RemoteEndPoint), dpSocket, null);
+					BeginProcessDpConnection(CreateSslStream(new NetworkStream(dpSocket, true), dpSocket.RemoteEndPoint), dpSocket, null);
 				};
 				action.BeginInvoke(ar2 => { }, null);
 
@@ -163,12 +163,20 @@ namespace SeldaLix
 		}
 		private void BeginProcessDpConnection(Stream dpConnection, Socket dpSocket, Action disconnectHandler)
 		{
+			// taken now, as the socket may be closed by the time the read ends
+			string dpEndPoint = dpSocket.RemoteEndPoint.ToString();
 			byte[] command = new byte[1024];
 			dpConnection.BeginRead(command, 0, command.Length, ar =>
 			{
 				try
 				{
 					int bytesRead = dpConnection.EndRead(ar);
+					if (bytesRead == 0 && disconnectHandler != null)
+					{
+						// the DP closed its connection (Mono's SslStream reads a reset this way too)
+						disconnectHandler();
+						return;
+					}
 
 					string[] commands = Encoding.ASCII.GetString(command, 0, bytesRead).Split(new string[] { "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
 
@@ -184,7 +192,7 @@ namespace SeldaLix
 						}
 						catch (Exception ex)
 						{
-							log.WriteException(dpSocket.RemoteEndPoint.ToString(), ex, "processing command from DP");
+							log.WriteException(dpEndPoint, ex, "processing command from DP");
 							dpConnection.Close();
 						}
 					}
@@ -218,7 +226,7 @@ namespace SeldaLix
 						}
 					}
 
-					log.WriteException(dpSocket.RemoteEndPoint.ToString(), ex, "receiving message from DP");
+					log.WriteException(dpEndPoint, ex, "receiving message from DP");
 				}
 			}, null);
 		}
