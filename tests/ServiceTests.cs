@@ -38,6 +38,11 @@ namespace RentetraCentralProxy.Tests
                 Assert.Contains("connected to mysql database", log);
                 Assert.Contains("accepting connections from DP at port 2345", log);
                 DpStandIn.Program.Connect("127.0.0.1", out TcpClient dp).Close();
+                Assert.ThrowsAny<SocketException>(() => new CentralProxyMainService());
+
+                // a client that does not speak TLS fails the handshake, and that is logged
+                new TcpClient("127.0.0.1", 2345).GetStream().Write(Encoding.ASCII.GetBytes("hello\r\n"), 0, 7);
+                Assert.True(Local.WaitUntil(() => Local.Log("proxy").Substring(mark).Contains("authenticating DP")));
             }
             finally
             {
@@ -51,17 +56,27 @@ namespace RentetraCentralProxy.Tests
         {
             string email = Local.NewName() + "@example.com";
             Local.Sql("insert into users (email, password) values (@p0, 'secret')", email);
+            int mark = Local.Log("proxy").Length;
             var service = new CentralProxyMainService();
             try
             {
                 Stream dp = Initialize(email, "secret", out TcpClient client);
                 int port = Local.WaitForPort(email);
                 Assert.True(Local.Listening(port));
+                Assert.DoesNotContain("secret", Local.Log("proxy").Substring(mark));
 
                 Local.Sql("update node_connections set connectionTimestamp = 0 where email = @p0", email);
                 DpStandIn.Program.Send(dp, string.Format("initialize {0} secret v1 m1", email));
                 Assert.True(Local.WaitUntil(() => (long)Local.Scalar("select count(*) from node_connections where email = @p0 and connectionTimestamp > 0", email) == 1));
                 Assert.Equal(port, Local.WaitForPort(email));
+
+                // the DP initializes again on a new connection, then its old one closes: the proxy stays
+                Local.Sql("update node_connections set connectionTimestamp = 0 where email = @p0", email);
+                Initialize(email, "secret", out TcpClient newClient);
+                Assert.True(Local.WaitUntil(() => (long)Local.Scalar("select count(*) from node_connections where email = @p0 and connectionTimestamp > 0", email) == 1));
+                client.Close();
+                Assert.False(Local.WaitUntil(() => Local.Rows(email) == 0, 3));
+                Assert.True(Local.Listening(port));
 
                 string free = "free-" + Local.NewName();
                 Initialize(free, "free", out TcpClient freeClient);
@@ -109,7 +124,7 @@ namespace RentetraCentralProxy.Tests
             try
             {
                 Report("log someone 0 v7 " + data.Length + " 1234567890", data);
-                Report("errorlog someone 0 v7 " + (data.Length + 1) + " 1234567890", data + "!");
+                Report("errorlog someone 0 v7 " + (data.Length + 1) + " 1234567890\r\n" + data + "!", "");
                 Assert.True(Local.WaitUntil(() => Local.Log("dp").Substring(mark).Contains(data + "!")));
                 string log = Local.Log("dp").Substring(mark);
                 Assert.Contains("Error [] [] received DP log report: IP 127.0.0.1 email someone, version v7 utc date " + new DateTime(2009, 2, 13, 23, 31, 30) + "\r\n" + data + Environment.NewLine, log);

@@ -23,6 +23,8 @@ namespace SeldaLix
 		public readonly int _localPortForBrowsers;
 		public int timeSinceLastPing;
 
+		public Stream DpConnection { get { return dpConnection; } }
+
 		public CentralProxy(CentralProxyMainService mainService, int minLocalPortForBrowsers, ref int localPortForBrowsers, Stream dpConnection, string email, string dpIp)
 		{
 			this.mainService = mainService;

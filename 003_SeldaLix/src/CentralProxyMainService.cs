@@ -9,6 +9,7 @@ namespace SeldaLix
 	using System.Security.Authentication;
 	using System.Security.Cryptography.X509Certificates;
 	using System.Text;
+	using System.Text.RegularExpressions;
 	using System.Threading;
 	using System.IO;
 
@@ -61,6 +62,7 @@ namespace SeldaLix
 			catch (Exception ex)
 			{
 				log.WriteException(null, ex);
+				throw;
 			}
 		}
 		private void CheckTimerCallback(object o)
@@ -102,9 +104,17 @@ namespace SeldaLix
 
 				Action action = () =>
 				{
-					BeginProcessDpConnection(CreateSslStream(new NetworkStream(dpSocket, true), dpSocket.RemoteEndPoint), dpSocket, null);
+					try
+					{
+						BeginProcessDpConnection(CreateSslStream(new NetworkStream(dpSocket, true), dpSocket.RemoteEndPoint), dpSocket, null);
+					}
+					catch (Exception ex)
+					{
+						log.WriteException(null, ex, "authenticating DP");
+						dpSocket.Close();
+					}
 				};
-				action.BeginInvoke(ar2 => { }, null);
+				action.BeginInvoke(action.EndInvoke, null);
 
 				listenerForDp.BeginAccept(EndAcceptForDp, null);
 			}
@@ -129,6 +139,14 @@ namespace SeldaLix
 			{
 				listenerForDp.Close();
 				listenerForDp.Close();
+			}
+			lock (proxies)
+			{
+				foreach (CentralProxy proxy in proxies.Values)
+				{
+					proxy.Dispose();
+				}
+				proxies.Clear();
 			}
 
 			database.Dispose();
@@ -157,7 +175,7 @@ namespace SeldaLix
 			log.Write(null, null, "creating SSL stream for {0}", remoteEndpoint);
 			SslStream sslStream = new SslStream(stream, false, CertificateValidationCallback, SelectLocalServerCertificate);
 			log.Write(null, null, "created SSL stream for {0}. authenticating...", remoteEndpoint);
-            sslStream.AuthenticateAsServer(new X509Certificate2(Path.Combine(Settings.BaseDirectory, "proxy.seldalix.com.pfx"), "<pfx-password>"), false, SslProtocols.Default, false);
+            sslStream.AuthenticateAsServer(new X509Certificate2(Path.Combine(Settings.BaseDirectory, "proxy.seldalix.com.pfx"), "<pfx-password>"), false, SslProtocols.None, false);
 			log.Write(null, null, "authenticated SSL stream for {0}", remoteEndpoint);
 			return sslStream;
 		}
@@ -171,23 +189,33 @@ namespace SeldaLix
 				try
 				{
 					int bytesRead = dpConnection.EndRead(ar);
-					if (bytesRead == 0 && disconnectHandler != null)
+					if (bytesRead == 0)
 					{
 						// the DP closed its connection (Mono's SslStream reads a reset this way too)
-						disconnectHandler();
+						if (disconnectHandler != null)
+						{
+							disconnectHandler();
+						}
+						dpConnection.Close();
 						return;
 					}
 
-					string[] commands = Encoding.ASCII.GetString(command, 0, bytesRead).Split(new string[] { "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+					// each line is a command; what follows a line in this read may be its report's data
+					MatchCollection commands = Regex.Matches(Encoding.ASCII.GetString(command, 0, bytesRead), "([^\r\n]+)(\r\n|\r|\n)?");
 
 					bool newRequestsArrived = false;
-					foreach (string c in commands)
+					foreach (Match c in commands)
 					{
 						try
 						{
-							if (BeginProcessDpCommand(dpConnection, dpSocket, c, out disconnectHandler) == true)
+							MemoryStream rest = new MemoryStream(command, c.Index + c.Length, bytesRead - c.Index - c.Length);
+							if (BeginProcessDpCommand(dpConnection, dpSocket, c.Groups[1].Value, rest, out disconnectHandler) == true)
 							{
 								newRequestsArrived = true;
+							}
+							else if (rest.Position > 0)
+							{
+								break;
 							}
 						}
 						catch (Exception ex)
@@ -230,10 +258,10 @@ namespace SeldaLix
 				}
 			}, null);
 		}
-		private bool BeginProcessDpCommand(Stream dpConnection, Socket dpSocket, string command, out Action disconnectHandler)
+		private bool BeginProcessDpCommand(Stream dpConnection, Socket dpSocket, string command, Stream received, out Action disconnectHandler)
 		{
 			IPEndPoint dpRemoteEndpoint = ((IPEndPoint)dpSocket.RemoteEndPoint);
-			log.Write("mainservice", dpRemoteEndpoint.ToString(), ">> BeginProcessDpCommand(command = '{0}')", command);
+			log.Write("mainservice", dpRemoteEndpoint.ToString(), ">> BeginProcessDpCommand(command = '{0}')", Regex.Replace(command, "^(initialize [^ ]+) [^ ]+", "$1 ***"));
 
 			disconnectHandler = null;
 
@@ -306,13 +334,14 @@ namespace SeldaLix
 							bool removed;
 							lock (proxies)
 							{
-								removed = proxies.Remove(email);
+								// the DP may have initialized again on a newer connection, which the proxy serves now
+								removed = proxy.DpConnection == dpConnection && proxies.Remove(email);
 							}
 							if (removed == true)
 							{
 								database.OnProxyDisconnected(proxy._localPortForBrowsers);
+								proxy.Dispose();
 							}
-							proxy.Dispose();
 						};
 					}
 					return true;
@@ -340,9 +369,10 @@ namespace SeldaLix
 					string ipString = dpRemoteEndpoint.Address.ToString();
 
 					DateTime utcTime = Database.UnixTimeStampToDateTime(int.Parse(unixTimestamp));
-					byte[] logData = ReadDpData(dpConnection, int.Parse(datalength));
+					byte[] logData = ReadDpData(received, dpConnection, int.Parse(datalength));
 					string logDataString = Encoding.ASCII.GetString(logData);
 					dpLog.Write(null, null, string.Format("received DP log report: IP {0} email {1}, version {2} utc date {3}\r\n{4}", ipString, userIdFromDp, versionFromDp, utcTime, logDataString), commandParts[0] == "log" ? LogLevel.Error : LogLevel.Exception);
+					dpConnection.Close();
 					return false;
 
 				case "test":
@@ -358,16 +388,17 @@ namespace SeldaLix
 					string ipStringT = dpRemoteEndpoint.Address.ToString();
 
 					DateTime utcTimeT = Database.UnixTimeStampToDateTime(int.Parse(unixTimestampT));
-					byte[] logDataT = ReadDpData(dpConnection, int.Parse(datalengthT));
+					byte[] logDataT = ReadDpData(received, dpConnection, int.Parse(datalengthT));
 					string logDataStringT = Encoding.ASCII.GetString(logDataT);
 					dpLog.Write(null, null, "received test data, {0} bytes", datalengthT);
+					dpConnection.Close();
 					return false;
 
 				default:
 					throw new Exception("invalid command");
 			}
 		}
-		private static byte[] ReadDpData(Stream dpConnection, int length)
+		private static byte[] ReadDpData(Stream received, Stream dpConnection, int length)
 		{
 			if (length < 0)
 			{
@@ -375,6 +406,9 @@ namespace SeldaLix
 			}
 			using (MemoryStream data = new MemoryStream())
 			{
+				// the data may have begun in the read that brought its header
+				received.CopyTo(data);
+				data.SetLength(Math.Min(data.Length, length));
 				byte[] buffer = new byte[4096];
 				while (data.Length < length)
 				{
@@ -410,6 +444,10 @@ namespace SeldaLix
 				{
 					log.WriteException(null, ex, connectionId, "executing pending action", true);
 				}
+			}
+			else
+			{
+				dpConnection.Close();
 			}
 		}
 	}

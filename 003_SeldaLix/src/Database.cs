@@ -36,7 +36,7 @@ namespace SeldaLix
             catch (Exception exc)
             {
                 log.WriteException(null, exc, "connecting to database " + HidePassword(connectionString));
-                this.sqlConnection = null;
+                Dispose();
             }
         }
 
@@ -76,6 +76,12 @@ namespace SeldaLix
                 this.sqlConnection.Open();
 
                 _log.Write(null, null, "connected to mysql database");
+
+                // they are not loaded yet when the database was out of reach at start
+                if (blockedSites.Count == 0)
+                {
+                    blockedSites.AddRange(LoadBlockedSites());
+                }
             }
             catch
             {
@@ -256,18 +262,25 @@ namespace SeldaLix
         {
             var dc = new DelayCounter("", "");
 
-            lock (sqlConnection)
+            try
             {
-                int ts = DateTimeToUnixTimeStamp(DateTime.UtcNow);
+                lock (sqlConnection)
+                {
+                    int ts = DateTimeToUnixTimeStamp(DateTime.UtcNow);
 
-                var command = new MySqlCommand("update node_connections set connectionTimestamp = @ts where email = @email and ipAddress = @ipAddress",
-                    this.sqlConnection);
-                command.Parameters.AddWithValue("@ts", ts);
-                command.Parameters.AddWithValue("@email", email);
-                command.Parameters.AddWithValue("@ipAddress", dpIpAddress);
+                    var command = new MySqlCommand("update node_connections set connectionTimestamp = @ts where email = @email and ipAddress = @ipAddress",
+                        this.sqlConnection);
+                    command.Parameters.AddWithValue("@ts", ts);
+                    command.Parameters.AddWithValue("@email", email);
+                    command.Parameters.AddWithValue("@ipAddress", dpIpAddress);
 
-                command.ExecuteNonQuery();
-            } // lock (sqlConnection)
+                    command.ExecuteNonQuery();
+                } // lock (sqlConnection)
+            }
+            catch (Exception exc)
+            {
+                HandleExceptionInDatabase(exc);
+            }
 
             dc.End(email, "Database.OnProxyPingReceived()", _log, 1, 100);
         }
@@ -407,6 +420,7 @@ namespace SeldaLix
             };
             that.BeginInvoke((ar) =>
             {
+                that.EndInvoke(ar);
             }, null);
         }
 

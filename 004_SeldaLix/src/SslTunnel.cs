@@ -50,7 +50,7 @@ namespace SeldaLix
         }
 
         // the browser's socket is passed on so that the browser connection can be closed
-        // when the website connection is reset.
+        // when the website connection ends.
         static void SendRequestToHttpsWebSiteAndProxyResponse(string tunnelId, Log log, string server, int port, StreamWriter browserStreamWriter, StreamReader browserStreamReader, Socket browserSocket)
         {
             var websiteTcpClient = new TcpClient(server, port);
@@ -85,9 +85,20 @@ namespace SeldaLix
                                 }
                             }, null);
                         }
+                        else
+                        {
+                            // the website closed its connection: close the browser's too
+                            browserSocket.Close();
+                            websiteStream.Close();
+                        }
                     }
                     catch (Exception exc)
                     {
+                        // the browser closed its connection, and the website's was closed after it
+                        if (exc is ObjectDisposedException)
+                        {
+                            return;
+                        }
                         if (exc.InnerException is System.Net.Sockets.SocketException)
                         {
                             // no point logging as it's not our problem.
@@ -134,6 +145,12 @@ namespace SeldaLix
                                     log.WriteException("ssltunnel", exc);
                                 }
                             }, null);
+                        }
+                        else
+                        {
+                            // the browser closed its connection: close the website's too
+                            source.Close();
+                            destination.Close();
                         }
                     }
                     catch (Exception exc)
