@@ -75,7 +75,15 @@ namespace RentetraCentralProxy.Tests
         public static string Log(string name)
         {
             string file = Path.Combine(Path.GetDirectoryName(new Uri(typeof(CentralProxyMainService).Assembly.CodeBase).LocalPath) + "\\logs", name + ".log");
-            return File.Exists(file) ? File.ReadAllText(file) : "";
+            if (!File.Exists(file))
+            {
+                return "";
+            }
+            // shared for writing, as the service goes on writing while a test reads
+            using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return reader.ReadToEnd();
+            }
         }
 
         public static bool Listening(int port)

@@ -125,7 +125,7 @@ namespace RentetraCentralProxy.Tests
             {
                 Report("log someone 0 v7 " + data.Length + " 1234567890", data);
                 Report("errorlog someone 0 v7 " + (data.Length + 1) + " 1234567890\r\n" + data + "!", "");
-                Assert.True(Local.WaitUntil(() => Local.Log("dp").Substring(mark).Contains(data + "!")));
+                Assert.True(Local.WaitUntil(() => Local.Log("dp").Substring(mark).Contains(data + "!") && Local.Log("dp").Substring(mark).Contains(data + Environment.NewLine)));
                 string log = Local.Log("dp").Substring(mark);
                 Assert.Contains("Error [] [] received DP log report: IP 127.0.0.1 email someone, version v7 utc date " + new DateTime(2009, 2, 13, 23, 31, 30) + "\r\n" + data + Environment.NewLine, log);
                 Assert.Contains("Exception [] [] received DP log report: IP 127.0.0.1 email someone", log);
@@ -145,8 +145,7 @@ namespace RentetraCentralProxy.Tests
             {
                 Report("test someone v7 0 13 1234567890", "test data 13!");
                 Report("test someone v7 0 1 1234567890", "x");
-                Assert.True(Local.WaitUntil(() => Local.Log("dp").Substring(mark).Contains("received test data, 1 bytes")));
-                Assert.Contains("received test data, 13 bytes", Local.Log("dp").Substring(mark));
+                Assert.True(Local.WaitUntil(() => Local.Log("dp").Substring(mark).Contains("received test data, 1 bytes") && Local.Log("dp").Substring(mark).Contains("received test data, 13 bytes")));
             }
             finally
             {
@@ -192,8 +191,7 @@ namespace RentetraCentralProxy.Tests
                 int port = Local.WaitForPort(email);
                 client.Client.LingerState = new LingerOption(true, 0);
                 client.Close();
-                Assert.True(Local.WaitUntil(() => Local.Rows(email) == 0));
-                Assert.False(Local.Listening(port));
+                Assert.True(Local.WaitUntil(() => Local.Rows(email) == 0 && !Local.Listening(port)));
             }
             finally
             {

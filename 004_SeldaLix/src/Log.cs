@@ -35,7 +35,11 @@ namespace SeldaLix
             {
                 if (!disposed)
                 {
-                    File.AppendAllText(fileName, line);
+                    // shared, so that the file can be read, or written by another Log, meanwhile
+                    using (StreamWriter writer = new StreamWriter(new FileStream(fileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)))
+                    {
+                        writer.Write(line);
+                    }
                 }
             }
         }
