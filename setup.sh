@@ -10,7 +10,7 @@ CREATE DATABASE IF NOT EXISTS proxy;
 CREATE USER IF NOT EXISTS 'proxy'@'%' IDENTIFIED BY 'proxy-local';
 GRANT ALL ON proxy.* TO 'proxy'@'%';
 SQL
-mariadb proxy < 003_SeldaLix/schema.sql
+mariadb proxy < SeldaLix.CentralProxy/schema.sql
 
 certificate=$(mktemp -d)
 openssl req -x509 -newkey rsa:2048 -nodes -subj /CN=localhost -days 3650 \
