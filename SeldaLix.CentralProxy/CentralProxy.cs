@@ -11,7 +11,7 @@ namespace SeldaLix
 	/// </summary>
 	public class CentralProxy
 	{
-		private const int maxLocalPortForBrowsers = 65535;
+		private const int maxLocalPortForBrowsers = IPEndPoint.MaxPort;
 
 		private readonly CentralProxyMainService mainService;
 		private readonly string dpIp;

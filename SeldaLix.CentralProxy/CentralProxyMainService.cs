@@ -247,7 +247,7 @@ namespace SeldaLix
 					if (ex.InnerException is SocketException)
 					{
 						SocketException se = (SocketException)ex.InnerException;
-						if (se.ErrorCode == 10054)
+						if (se.SocketErrorCode == SocketError.ConnectionReset)
 						{
 							CentralProxyStatistics.OnForciblyClosedConnectionByDp(dpSocket);
 							return;

@@ -103,7 +103,7 @@ namespace SeldaLix
                         {
                             // no point logging as it's not our problem.
                             System.Net.Sockets.SocketException se = (System.Net.Sockets.SocketException)exc.InnerException;
-                            if (se.ErrorCode == 10054)
+                            if (se.SocketErrorCode == SocketError.ConnectionReset)
                             {
                                 // close the browser connection too as we consider this the 'primary' object
                                 try { browserSocket.Close(); }
@@ -163,7 +163,7 @@ namespace SeldaLix
                         if (exc.InnerException is System.Net.Sockets.SocketException)
                         {
                             System.Net.Sockets.SocketException se = (System.Net.Sockets.SocketException)exc.InnerException;
-                            if (se.ErrorCode == 10054)
+                            if (se.SocketErrorCode == SocketError.ConnectionReset)
                             {
                                 return;
                             }
