@@ -138,7 +138,6 @@ namespace SeldaLix
 			if (listenerForDp != null)
 			{
 				listenerForDp.Close();
-				listenerForDp.Close();
 			}
 			lock (proxies)
 			{

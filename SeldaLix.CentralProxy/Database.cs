@@ -397,7 +397,7 @@ namespace SeldaLix
         {
             _log.Write(null, null, ">> Database.OnProxyDisconnected(port = {0})", port);
 
-            Action that = () =>
+            Action deleteConnectionRecord = () =>
             {
                 try
                 {
@@ -418,9 +418,9 @@ namespace SeldaLix
                     HandleExceptionInDatabase(exc);
                 }
             };
-            that.BeginInvoke((ar) =>
+            deleteConnectionRecord.BeginInvoke((ar) =>
             {
-                that.EndInvoke(ar);
+                deleteConnectionRecord.EndInvoke(ar);
             }, null);
         }
 
