@@ -94,7 +94,7 @@ namespace SeldaLix
 
             lock (sqlConnection)
             {
-                var command = new MySqlCommand(string.Format("select pattern from blocked_sites"),
+                var command = new MySqlCommand("select pattern from blocked_sites",
                     this.sqlConnection);
 
                 using (var reader = command.ExecuteReader())
